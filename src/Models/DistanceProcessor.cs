@@ -113,8 +113,8 @@ namespace Viewer_D2.Models
 
                 if (enable_kalman_filter)
                 {
-                    distance_buffer_3d[array_index++] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index, _first_distance_value);
-                    distance_buffer_3d[array_index++] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index, _second_distance_value);
+                    distance_buffer_3d[array_index] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index++, _first_distance_value);
+                    distance_buffer_3d[array_index] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index++, _second_distance_value);
                 }
                 else
                 {
@@ -155,8 +155,8 @@ namespace Viewer_D2.Models
 
                 if (eanble_kalman_filter)
                 {
-                    distance_buffer_3d[array_index++] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index, _first_distance_value);
-                    distance_buffer_3d[array_index++] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index, _second_distance_value);
+                    distance_buffer_3d[array_index] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index++, _first_distance_value);
+                    distance_buffer_3d[array_index] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index++, _second_distance_value);
                 }
                 else
                 {

@@ -127,12 +127,12 @@ namespace Viewer_D2.Models
                 if (writeSts == 0)
                 {
                     writeSts = 1;
-                    for (int i = 0; i < 28800; ++i)
+                    for (int i = 0; i < 9600; ++i)
                     {
                         
-                        TotalLogTxt += String.Format("{0},", DistanceProcessor.distance_buffer_pointcloud3d[i]);
-                        TotalLogTxt += String.Format("{0},", DistanceProcessor.distance_buffer_pointcloud3d[i]);
-                        TotalLogTxt += String.Format("{0},", DistanceProcessor.distance_buffer_pointcloud3d[i]);
+                        TotalLogTxt += String.Format("{0},", DistanceProcessor.distance_buffer_pointcloud3d[i * 3]);
+                        TotalLogTxt += String.Format("{0},", DistanceProcessor.distance_buffer_pointcloud3d[i * 3 + 1]);
+                        TotalLogTxt += String.Format("{0},", DistanceProcessor.distance_buffer_pointcloud3d[i * 3 + 2]);
                     }
 
                     TotalLogTxt += "\n";

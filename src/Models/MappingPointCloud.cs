@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Windows.Media;
 
 using SharpGL;
 using SharpGL.Enumerations;
@@ -7,7 +9,7 @@ using Viewer_D2.ViewModels;
 
 namespace Viewer_D2.Models
 {
-    public class MappingPointCloud
+    public class RENVITRA_SharpGL
     {
         /***** Research-08 - Camera Angle *****/
         // Set Field of View for OpenGL Object
@@ -34,6 +36,8 @@ namespace Viewer_D2.Models
         static readonly float _gl_line_length = 200;   // For Drawing RGB Axis
         static readonly float _gl_line_center = 1000f; // For Drawing Lines
 
+        const int COLOR_STEPS_PER_STOP = 256; // Colours between two gradient stops
+
         public static void InitSharpGLSetting()
         {
             /***** Research-08 - Camera Angle *****/
@@ -55,6 +59,31 @@ namespace Viewer_D2.Models
 
             GLMouse_YawAngle = 0;
             GLMouse_PitchAngle = 0;
+        }
+
+        // Fill Canvas3D_Utils.color_map with the colours between each two gradient stops
+        public static void InitColorMap(GradientStopCollection gradient_stops, byte color_count)
+        {
+            List<Color> color_map = new List<Color>();
+
+            for (byte index = 0; index < color_count - 1; ++index)
+            {
+                Color start_color = gradient_stops[index].Color;
+                Color end_color = gradient_stops[index + 1].Color;
+
+                for (int step = 0; step < COLOR_STEPS_PER_STOP; ++step)
+                {
+                    double ratio = (double)step / COLOR_STEPS_PER_STOP;
+
+                    color_map.Add(Color.FromRgb(
+                        (byte)(start_color.R + (end_color.R - start_color.R) * ratio),
+                        (byte)(start_color.G + (end_color.G - start_color.G) * ratio),
+                        (byte)(start_color.B + (end_color.B - start_color.B) * ratio)));
+                }
+            }
+            color_map.Add(gradient_stops[color_count - 1].Color);
+
+            Canvas3D_Utils.color_map = color_map;
         }
 
         public static OpenGL GeneratePointCloud3D(ref OpenGL gl, bool isCheckedDepthData, bool isCheckedAmplitudeData)
@@ -141,12 +170,18 @@ namespace Viewer_D2.Models
 
             int indexStride = 0;
 
+            ManagePcdprocessor.ResetPcdList();
+
             for (byte y = 0; y < D2_Const.MAX_Y_ANGLE_DIRECTION; ++y)
             {
                 for (byte x = 0; x < D2_Const.MAX_X_ANGLE_DIRECTION; ++x)
                 {
                     DistortionTable.Instance.TransformPixel(x, y, distance_buffer_3d[indexStride],
                                                             ref pixelX, ref pixelY, ref pixelZ);
+
+                    DistanceProcessor.distance_buffer_pointcloud3d[indexStride * 3] = pixelX;
+                    DistanceProcessor.distance_buffer_pointcloud3d[indexStride * 3 + 1] = pixelY;
+                    DistanceProcessor.distance_buffer_pointcloud3d[indexStride * 3 + 2] = pixelZ;
 
                     int indexColor = ((int)(pixelZ / rate_for_color_mapping)) >= Canvas3D_Utils.color_map.Count ? Canvas3D_Utils.color_map.Count - 1 : (int)(pixelZ / rate_for_color_mapping);
 

@@ -50,7 +50,7 @@ namespace Viewer_D2.Models
             hasCheckedBuffer2D = false;
             hasCheckedBuffer3D = false;
 
-            RENVITRA_Logger.allowWriteCurrentTimeLog = false;
+            Logger.allowWriteCurrentTimeLog = false;
         }
 
         // Depth Only(#1 3ch Data)

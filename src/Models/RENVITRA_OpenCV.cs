@@ -10,7 +10,7 @@ using System.IO;                                                                
 // NuGet Package
 using OpenCvSharp;
 
-using static Viewer_D2.Models.RENVITRA_SharpGL;
+using static Viewer_D2.ViewModels.Canvas3D_Utils;
 
 namespace Viewer_D2.Models
 {

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Controls;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 using Viewer_D2.Models;
@@ -274,15 +275,15 @@ namespace Viewer_D2.ViewModels
         {
             while (true)
             {
-                if (RENVITRA_Driver.hasDepthData2D)
+                if (DistanceProcessor.hasDepthData2D)
                 {
                     DrawPointCloud2D();
-                    RENVITRA_Driver.hasDepthData2D = false;
+                    DistanceProcessor.hasDepthData2D = false;
                 }
 
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    if (RENVITRA_SerialUart.Instance.IsOpened())
+                    if (SerialUart.Instance.IsOpened())
                     {
                         DisplayUIComponent2D(true);
 
@@ -311,12 +312,12 @@ namespace Viewer_D2.ViewModels
                     Canvas_PointCloud2D = renderTargetBitmap;
                 }));
 
-                RENVITRA_Logger.WriteLogData2D();
+                Logger.WriteLogData2D();
             }
             catch (Exception error)
             {
                 System.Diagnostics.Debug.WriteLine(string.Format("Error (Drawing2D_Data) ==> {0}\n{1}", error.Message, error.StackTrace));
-                RENVITRA_Logger.SaveErrorLog(error);
+                Logger.SaveErrorLog(error);
             }
         }
 
@@ -334,9 +335,9 @@ namespace Viewer_D2.ViewModels
 
             Distace_Degree = 0;
 
-            for (byte data_index = 0; data_index < RENVITRA_Driver.DATA_LENGTH_2D; ++data_index)
+            for (byte data_index = 0; data_index < DistanceProcessor.DATA_LENGTH_2D; ++data_index)
             {
-                Distace = RENVITRA_Driver.distance_buffer_2d[data_index] * Canvas2D_Utils.LengthRatioOnCanvas2D;
+                Distace = DistanceProcessor.distance_buffer_2d[data_index] * Canvas2D_Utils.LengthRatioOnCanvas2D;
                 Distace_Radian = ((D2_Const.HORIZONTAL_ANGLE / 2 * -1) + Distace_Degree) * Math.PI / VIEWER_Const.HALF_ANGLE;
 
                 x_Point = 482 + (Math.Sin(Distace_Radian) * Distace);
@@ -344,7 +345,7 @@ namespace Viewer_D2.ViewModels
 
                 Distace_Degree += D2_Const.ANGLE_INCREMENT_2D;
 
-                if (RENVITRA_Driver.distance_buffer_2d[data_index] < D2_Const.DISTANCE_MAX_VALUE_2D)
+                if (DistanceProcessor.distance_buffer_2d[data_index] < D2_Const.DISTANCE_MAX_VALUE_2D)
                 {
                     dc.DrawEllipse(Brushes.Yellow, new Pen(Brushes.Yellow, 1), new Point(x_Point, y_Point), 1, 1);
                 }
@@ -473,16 +474,16 @@ namespace Viewer_D2.ViewModels
 
         private void DisplayDistanceInfo2D()
         {
-            if (RENVITRA_Driver.hasCheckedBuffer2D)
+            if (DistanceProcessor.hasCheckedBuffer2D)
             {
                 double DistanceLength = Math.Sqrt(Math.Pow((GraphCenterPoint.X - MouseLeftDownPointOnCanvas2D.X), 2) + Math.Pow((GraphCenterPoint.Y - MouseLeftDownPointOnCanvas2D.Y), 2));
                 double acos = Math.Acos(((GraphCenterPoint.X - MouseLeftDownPointOnCanvas2D.X)) / DistanceLength);
                 double m_Angle_Value = Math.Acos(((GraphCenterPoint.X - MouseLeftDownPointOnCanvas2D.X)) / DistanceLength) * (VIEWER_Const.HALF_ANGLE / Math.PI);
 
                 double StartAngleValue = (VIEWER_Const.HALF_ANGLE - D2_Const.HORIZONTAL_ANGLE) / 2;
-                int index = (int)Math.Floor((m_Angle_Value - StartAngleValue) * ((RENVITRA_Driver.DATA_LENGTH_2D - 1) / (D2_Const.HORIZONTAL_ANGLE)));
+                int index = (int)Math.Floor((m_Angle_Value - StartAngleValue) * ((DistanceProcessor.DATA_LENGTH_2D - 1) / (D2_Const.HORIZONTAL_ANGLE)));
 
-                if (RENVITRA_Driver.distance_buffer_2d.Length > index)
+                if (DistanceProcessor.distance_buffer_2d.Length > index)
                 {
                     if (m_Angle_Value > StartAngleValue && m_Angle_Value < (D2_Const.HORIZONTAL_ANGLE + StartAngleValue))
                     {
@@ -499,19 +500,19 @@ namespace Viewer_D2.ViewModels
                         MouseFromLinePoint = new Point(MouseLeftDown_X, MouseLeftDown_Y);
 
 
-                        if (RENVITRA_Driver.distance_buffer_2d[index] < D2_Const.INVALID_DATA_2D)
+                        if (DistanceProcessor.distance_buffer_2d[index] < D2_Const.INVALID_DATA_2D)
                         {
-                            DistanceValue2D_Text = string.Format("{0} mm", RENVITRA_Driver.distance_buffer_2d[index]);
-                            MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(RENVITRA_Driver.distance_buffer_2d[index]);
+                            DistanceValue2D_Text = string.Format("{0} mm", DistanceProcessor.distance_buffer_2d[index]);
+                            MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(DistanceProcessor.distance_buffer_2d[index]);
                         }
                         else
                         {
-                            string errorMessage = string.Format("{0} mm", RENVITRA_Driver.distance_buffer_2d[index]);
+                            string errorMessage = string.Format("{0} mm", DistanceProcessor.distance_buffer_2d[index]);
 
-                            if (RENVITRA_Driver.distance_buffer_2d[index] == D2_Const.LOW_AMPLITUDE_2D) { errorMessage = "LOW AMPLITUDE 2D"; }
-                            else if (RENVITRA_Driver.distance_buffer_2d[index] == D2_Const.ADC_OVERFLOW_2D) { errorMessage = "ADC OVERFLOW 2D"; }
-                            else if (RENVITRA_Driver.distance_buffer_2d[index] == D2_Const.SATURATION_VALUE_2D) { errorMessage = "SATURATION VALUE 2D"; }
-                            else if (RENVITRA_Driver.distance_buffer_2d[index] == D2_Const.BAD_PIXEL_2D) { errorMessage = "BAD PIXEL 2D"; }
+                            if (DistanceProcessor.distance_buffer_2d[index] == D2_Const.LOW_AMPLITUDE_2D) { errorMessage = "LOW AMPLITUDE 2D"; }
+                            else if (DistanceProcessor.distance_buffer_2d[index] == D2_Const.ADC_OVERFLOW_2D) { errorMessage = "ADC OVERFLOW 2D"; }
+                            else if (DistanceProcessor.distance_buffer_2d[index] == D2_Const.SATURATION_VALUE_2D) { errorMessage = "SATURATION VALUE 2D"; }
+                            else if (DistanceProcessor.distance_buffer_2d[index] == D2_Const.BAD_PIXEL_2D) { errorMessage = "BAD PIXEL 2D"; }
 
                             DistanceValue2D_Text = errorMessage;
                         }
@@ -572,6 +573,59 @@ namespace Viewer_D2.ViewModels
             {
                 _distance_2d_tag.Add(Canvas2D_Utils.DistanceInfoArray[i]);
             }
+        }
+    }
+
+    public class Canvas2D_Utils
+    {
+        public static bool EnableMousePositionMoving = true;
+
+        public static List<TextBlock> DistanceInfoArray = new List<TextBlock>();
+
+        // Range shown on the graph (mm) and the pixels of one mm
+        public static int MinDistanceValueOnCanvas2D;
+        public static int MaxDistanceValueOnCanvas2D;
+        public static double LengthRatioOnCanvas2D;
+
+        // Radius of the fan (pixels) and its edge above the horizontal (radian)
+        public static readonly double GraphRadiusFromCenter = 516 - VIEWER_Const.EMPTY_SPACE - 30;
+        public static readonly double GraphRadianFromCenter = (VIEWER_Const.HALF_ANGLE - D2_Const.HORIZONTAL_ANGLE) / 2 * Math.PI / VIEWER_Const.HALF_ANGLE;
+
+        public static void SetInitialUIValue()
+        {
+            EnableMousePositionMoving = true;
+            DistanceInfoArray.Clear();
+
+            MinDistanceValueOnCanvas2D = 0;
+            MaxDistanceValueOnCanvas2D = VIEWER_Const.PIXEL_MAX_DISTANCE;
+            LengthRatioOnCanvas2D = GraphRadiusFromCenter / MaxDistanceValueOnCanvas2D;
+        }
+
+        // Arc of the given radius over the fan, from the left point to the right point
+        public static PathGeometry GenerateArcSegment(double radius, double start_x, double start_y, double end_x, double end_y)
+        {
+            PathFigure arc_figure = new PathFigure { StartPoint = new Point(start_x, start_y) };
+            arc_figure.Segments.Add(new ArcSegment(new Point(end_x, end_y), new Size(radius, radius), 0, false, SweepDirection.Clockwise, true));
+
+            PathGeometry arc_geometry = new PathGeometry();
+            arc_geometry.Figures.Add(arc_figure);
+
+            return arc_geometry;
+        }
+
+        public static TextBlock GenerateDistanceTextBlcok(double position_x, double position_y, double distance_value)
+        {
+            TextBlock distance_text = new TextBlock
+            {
+                Text = string.Format("{0:#,0}", distance_value),
+                Foreground = Brushes.White,
+                FontSize = 11
+            };
+
+            Canvas.SetLeft(distance_text, position_x);
+            Canvas.SetTop(distance_text, position_y);
+
+            return distance_text;
         }
     }
 }

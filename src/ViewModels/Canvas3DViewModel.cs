@@ -4,6 +4,7 @@ using SharpGL;
 using SharpGL.WPF;
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading;
 using System.Windows;
@@ -116,7 +117,7 @@ namespace Viewer_D2.ViewModels
             {
                 _enable_CLAHE_data = value;
                 OnPropertyChanged("EnableCLAHE_Data");
-                RENVITRA_OpenCV.enableCLAHE_Data = value;
+                ColorEncodedDepthAmplitude.enableCLAHE_Data = value;
             }
         }
 
@@ -244,7 +245,7 @@ namespace Viewer_D2.ViewModels
             {
                 _clip_limit_text = value;
                 OnPropertyChanged("ClipLimit_Text");
-                RENVITRA_OpenCV.ClipLimit_Value = value;
+                ColorEncodedDepthAmplitude.ClipLimit_Value = value;
             }
         }
 
@@ -255,7 +256,7 @@ namespace Viewer_D2.ViewModels
             {
                 _clahe_size_text = value;
                 OnPropertyChanged("CLAHE_Size_Text");
-                RENVITRA_OpenCV.TilesGridSize_Value = value;
+                ColorEncodedDepthAmplitude.TilesGridSize_Value = value;
             }
         }
 
@@ -590,21 +591,21 @@ namespace Viewer_D2.ViewModels
         {
             while (true)
             {
-                if (RENVITRA_Driver.hasDepthData3D)
+                if (DistanceProcessor.hasDepthData3D)
                 {
                     DrawFlatImage3D();
-                    RENVITRA_Driver.hasDepthData3D = false;
+                    DistanceProcessor.hasDepthData3D = false;
                 }
 
-                if (RENVITRA_Driver.hasDepthAndAmplitudeData3D)
+                if (DistanceProcessor.hasDepthAndAmplitudeData3D)
                 {
                     DrawFlatImage3D();
-                    RENVITRA_Driver.hasDepthAndAmplitudeData3D = false;
+                    DistanceProcessor.hasDepthAndAmplitudeData3D = false;
                 }
 
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    if (RENVITRA_SerialUart.Instance.IsOpened())
+                    if (SerialUart.Instance.IsOpened())
                     {
                         DisplayUIComponent3D(true);
                     }
@@ -627,25 +628,27 @@ namespace Viewer_D2.ViewModels
             {
                 if (Canvas3D_Utils.IsPointCloudMode)
                 {
-                    if (RENVITRA_Driver.hasDepthData3D)
+                    if (DistanceProcessor.hasDepthData3D)
                     {
                         OpenGL gl1 = SharpGLControl.OpenGL;
                         RENVITRA_SharpGL.GeneratePointCloud3D(ref gl1, IsCheckedDepthData, IsCheckedAmplitudeData);
-                        RENVITRA_Driver.hasDepthData3D = false;
+                        DistanceProcessor.hasDepthData3D = false;
+                        Logger.WriteLogDataPointCloud3D();
                     }
 
-                    if (RENVITRA_Driver.hasDepthAndAmplitudeData3D)
+                    if (DistanceProcessor.hasDepthAndAmplitudeData3D)
                     {
                         OpenGL gl2 = SharpGLControl.OpenGL;
                         RENVITRA_SharpGL.GeneratePointCloud3D(ref gl2,IsCheckedDepthData, IsCheckedAmplitudeData);
-                        RENVITRA_Driver.hasDepthAndAmplitudeData3D = false;
+                        DistanceProcessor.hasDepthAndAmplitudeData3D = false;
+                        Logger.WriteLogDataPointCloud3D();
                     }
                 }
             }
             catch (Exception err)
             {
                 Debug.WriteLine("Error (SharpGLControlDraw) ==> " + err.Message + "\n" + err.StackTrace);
-                RENVITRA_Logger.SaveErrorLog(err);
+                Logger.SaveErrorLog(err);
             }
         }
 
@@ -658,16 +661,16 @@ namespace Viewer_D2.ViewModels
 #region Draw Flat image
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
-                        BitmapImage bitmapImage = RENVITRA_OpenCV.GenerateFlatImage3D(IsCheckedDepthData, IsCheckedAmplitudeData);
+                        BitmapImage bitmapImage = ColorEncodedDepthAmplitude.ConvertBitmapToBitmapImage(ColorEncodedDepthAmplitude.GenerateFlatImage3D(IsCheckedDepthData, IsCheckedAmplitudeData));
                         Canvas_FlatImage3D_Source = bitmapImage;
                     }));
-                    RENVITRA_Logger.WriteLogData3D(); // For Debug Log
+                    Logger.WriteLogData3D(); // For Debug Log
 #endregion
                 }
                 catch (Exception err)
                 {
                     Debug.WriteLine("Error (Drawing3D_Data) ==> " + err.Message + "\n" + err.StackTrace);
-                    RENVITRA_Logger.SaveErrorLog(err);
+                    Logger.SaveErrorLog(err);
                 }
             }
         }
@@ -691,7 +694,7 @@ namespace Viewer_D2.ViewModels
 
         private void DisplayDistanceInfo3D()
         {
-            if (RENVITRA_Driver.hasCheckedBuffer3D)
+            if (DistanceProcessor.hasCheckedBuffer3D)
             {
                 int ColorImageWidthTo3DCanvas = (int)(MouseLeftDownPointOnFlatImage.X * (160 / 965.0));
                 int ColorImageHeightTo3DCanvas = (int)(MouseLeftDownPointOnFlatImage.Y * (60 / 362.0));
@@ -711,8 +714,8 @@ namespace Viewer_D2.ViewModels
                 double newPositionX = MouseLeftDownPointOnFlatImage.X + 10;
                 double newPositionY = MouseLeftDownPointOnFlatImage.Y;
 
-                Distance3DBox_Text = String.Format("{0} mm", (double)RENVITRA_Driver.distance_buffer_3d[distance1D_MousePoint]);
-                MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(RENVITRA_Driver.distance_buffer_3d[distance1D_MousePoint]);
+                Distance3DBox_Text = String.Format("{0} mm", (double)DistanceProcessor.distance_buffer_3d[distance1D_MousePoint]);
+                MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(DistanceProcessor.distance_buffer_3d[distance1D_MousePoint]);
 
                 if (MouseLeftDownPointOnFlatImage.Y + 15 > 362)
                 {
@@ -733,6 +736,9 @@ namespace Viewer_D2.ViewModels
         public static bool IsFlatImageMode = true;
         public static bool IsPointCloudMode = false;
         public static bool EnableMousePositionMoving = true;
+
+        // Colours between the gradient stops of the chosen scheme (RENVITRA_SharpGL.InitColorMap)
+        public static List<Color> color_map = new List<Color>();
 
         private static Color[] main_colors;
 

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Viewer_D2
+{
+    public partial class App : Application
+    {
+    }
+}
