@@ -12,7 +12,7 @@ namespace Viewer_D2.Models
         public const double VERTICAL_ANGLE = 65;
 
         // Focal length in pixels: atan(80 / FOCAL_LENGTH_3D) is the half horizontal field of view (60 degrees)
-        public static readonly double FOCAL_LENGTH_3D = (MAX_X_ANGLE_DIRECTION / 2) / Math.Tan(HORIZONTAL_ANGLE / 2 * Math.PI / 180);
+        public static readonly double FOCAL_LENGTH_3D = (MAX_X_ANGLE_DIRECTION / 2) / Math.Tan(DataConverter.ConvertDegreeToRadian(HORIZONTAL_ANGLE / 2));
 
         // 2D scan: 161 distances, 0.75 degree steps from -60 to +60 degrees
         public const double ANGLE_INCREMENT_2D = 0.75;

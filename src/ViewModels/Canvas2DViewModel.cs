@@ -589,7 +589,7 @@ namespace Viewer_D2.ViewModels
 
         // Radius of the fan (pixels) and its edge above the horizontal (radian)
         public static readonly double GraphRadiusFromCenter = 516 - VIEWER_Const.EMPTY_SPACE - 30;
-        public static readonly double GraphRadianFromCenter = (VIEWER_Const.HALF_ANGLE - D2_Const.HORIZONTAL_ANGLE) / 2 * Math.PI / VIEWER_Const.HALF_ANGLE;
+        public static readonly double GraphRadianFromCenter = DataConverter.ConvertDegreeToRadian((VIEWER_Const.HALF_ANGLE - D2_Const.HORIZONTAL_ANGLE) / 2);
 
         public static void SetInitialUIValue()
         {

@@ -2,7 +2,6 @@
 // A plain black WPF control that holds an OpenGL and raises OpenGLDraw on a timer, so that the
 // point-cloud code runs; nothing is rendered.
 using System;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
