@@ -20,18 +20,18 @@ namespace Viewer_D2.Models
         public static void InitAmplitudeMatrix()
         {
             // 160 * 60 = 9600
-            matrix_raw_amplitude = new Mat(1, 9600, MatType.CV_8UC1);
-            matrix_CLAHE_applied_amplitude = new Mat(1, 9600, MatType.CV_8UC1);
+            matrix_raw_amplitude ??= new Mat(D2_Const.MAX_Y_ANGLE_DIRECTION, D2_Const.MAX_X_ANGLE_DIRECTION, MatType.CV_8UC1);
+            matrix_CLAHE_applied_amplitude ??= new Mat(D2_Const.MAX_Y_ANGLE_DIRECTION, D2_Const.MAX_X_ANGLE_DIRECTION, MatType.CV_8UC1);
 
             for (int i = 0; i < 9600; ++i)
             {
-                matrix_raw_amplitude.At<byte>(0, i) = DistanceProcessor.amplitude_buffer_3d[i];
+                matrix_raw_amplitude.At<byte>(i / D2_Const.MAX_X_ANGLE_DIRECTION, i % D2_Const.MAX_X_ANGLE_DIRECTION) = DistanceProcessor.amplitude_buffer_3d[i];
             }
         }
 
         public static void SetParameterForCLAHE()
         {
-            CLAHE target_CLAHE_setting = Cv2.CreateCLAHE(40);
+            using CLAHE target_CLAHE_setting = Cv2.CreateCLAHE(40);
             target_CLAHE_setting.ClipLimit = ClipLimit_Value;
             target_CLAHE_setting.TilesGridSize = new OpenCvSharp.Size(TilesGridSize_Value, TilesGridSize_Value);
 
@@ -139,7 +139,7 @@ namespace Viewer_D2.Models
                     int indexDistance = x + y * D2_Const.MAX_X_ANGLE_DIRECTION;
 
                     int distance_value = (int)DistanceProcessor.distance_buffer_3d[indexDistance];
-                    int indexColor = ((int)(amplitude_data.At<byte>(0, indexDistance) / rate_for_color_mapping)) >= Canvas3D_Utils.color_map.Count ? Canvas3D_Utils.color_map.Count - 1 : (int)(amplitude_data.At<byte>(0, indexDistance) / rate_for_color_mapping);
+                    int indexColor = ((int)(amplitude_data.At<byte>(y, x) / rate_for_color_mapping)) >= Canvas3D_Utils.color_map.Count ? Canvas3D_Utils.color_map.Count - 1 : (int)(amplitude_data.At<byte>(y, x) / rate_for_color_mapping);
 
                     if (distance_value == D2_Const.ADC_OVERFLOW_3D)
                     {

@@ -122,8 +122,8 @@ namespace Viewer_D2.Models
             double differenceA_H = perimeter_angle_w / view_height_angle;
             double differenceA_V = D2_Const.VERTICAL_ANGLE / 2d / view_width_angle;
 
-            gl.Begin(OpenGL.GL_POINTS);
             gl.Enable(OpenGL.GL_POINT_SMOOTH);
+            gl.Begin(OpenGL.GL_POINTS);
 
             if (isCheckedDepthData)
             {
@@ -211,7 +211,7 @@ namespace Viewer_D2.Models
                     DistortionTable.Instance.TransformPixel(x, y, distance_buffer_3d[indexStride],
                                                             ref pixelX, ref pixelY, ref pixelZ);
 
-                    int indexColor = ((int)(amplitude_data.At<byte>(0, indexStride) / rate_for_color_mapping)) >= Canvas3D_Utils.color_map.Count ? Canvas3D_Utils.color_map.Count - 1 : (int)(amplitude_data.At<byte>(0, indexStride) / rate_for_color_mapping);
+                    int indexColor = ((int)(amplitude_data.At<byte>(y, x) / rate_for_color_mapping)) >= Canvas3D_Utils.color_map.Count ? Canvas3D_Utils.color_map.Count - 1 : (int)(amplitude_data.At<byte>(y, x) / rate_for_color_mapping);
 
                     if (distance_buffer_3d[indexStride] < D2_Const.DISTANCE_MAX_VALUE_3D)
                     {

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace Viewer_D2.Models
 {
@@ -27,7 +28,7 @@ namespace Viewer_D2.Models
 
         #region [Declare Method]
 
-        public async void ConnectAsyncIPC()
+        public async Task ConnectAsyncIPC()
         {
             if (_isAttemptingConnection)
             {
@@ -98,7 +99,7 @@ namespace Viewer_D2.Models
             // Check Connection Status.
             if (_tcp_client == null || (_tcp_client.Connected == false && _isAttemptingConnection == false))
             {
-                ConnectAsyncIPC();
+                await ConnectAsyncIPC();
             }
             if (_tcp_client == null || _tcp_client.Connected == false)
             {
@@ -108,7 +109,7 @@ namespace Viewer_D2.Models
 
             try
             {
-                string message = distance_value.ToString();
+                string message = distance_value.ToString() + "\n";
                 byte[] sendByte = Encoding.UTF8.GetBytes(message);
                 await _network_stream.WriteAsync(sendByte, 0, sendByte.Length);
                 Debug.WriteLine($"[SEND MESSAGE] : {message}");

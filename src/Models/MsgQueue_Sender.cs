@@ -73,7 +73,7 @@ namespace Viewer_D2.Models
             if (enableSendMessage2D)
                 SendMessageQueue(_depth_data);
             
-            if (enableSendMessage3D)
+            else if (enableSendMessage3D)
                 SendMessageQueue(_depth_data);
         }
 
@@ -100,7 +100,7 @@ namespace Viewer_D2.Models
 
             try
             {
-                string message = _distance_value.ToString();
+                string message = _distance_value.ToString() + "\n";
                 byte[] data = Encoding.UTF8.GetBytes(message);
 
                 // 비동기 전송

@@ -99,8 +99,8 @@ namespace Viewer_D2.Models
                 /* Kalman Filter Logic */
                 if (_enable_kalman_filter)
                 {
-                    distance_buffer_3d[tempCount++] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount, distance_value1);
-                    distance_buffer_3d[tempCount++] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount, distance_value2);                    
+                    distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value1);
+                    distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value2);                    
                 }
                 else
                 {
@@ -137,8 +137,8 @@ namespace Viewer_D2.Models
                 /* Kalman Filter Logic */
                 if (_eanble_kalman_filter)
                 {
-                    distance_buffer_3d[tempCount++] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount, distance_value1);
-                    distance_buffer_3d[tempCount++] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount, distance_value2);
+                    distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value1);
+                    distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value2);
                 }
                 else
                 {

@@ -26,18 +26,18 @@ namespace Viewer_D2.Models
         
         public static void InitAmplitudeMatrix()
         {
-            matrix_raw_amplitude = new Mat(1, VIEWER_Const.ARRAY_X * VIEWER_Const.ARRAY_Y, MatType.CV_8UC1);
-            matrix_CLAHE_applied_amplitude = new Mat(1, VIEWER_Const.ARRAY_X * VIEWER_Const.ARRAY_Y, MatType.CV_8UC1);
+            matrix_raw_amplitude ??= new Mat(VIEWER_Const.ARRAY_Y, VIEWER_Const.ARRAY_X, MatType.CV_8UC1);
+            matrix_CLAHE_applied_amplitude ??= new Mat(VIEWER_Const.ARRAY_Y, VIEWER_Const.ARRAY_X, MatType.CV_8UC1);
 
             for (int idx = 0; idx < VIEWER_Const.ARRAY_X * VIEWER_Const.ARRAY_Y; idx++)
             {
-                matrix_raw_amplitude.At<byte>(0, idx) = RENVITRA_Driver.amplitude_buffer_3d[idx];
+                matrix_raw_amplitude.At<byte>(idx / VIEWER_Const.ARRAY_X, idx % VIEWER_Const.ARRAY_X) = RENVITRA_Driver.amplitude_buffer_3d[idx];
             }
         }
 
         public static void SetParameterForCLAHE()
         {
-            var CLAHE_Data = Cv2.CreateCLAHE();
+            using var CLAHE_Data = Cv2.CreateCLAHE();
             CLAHE_Data.ClipLimit = ClipLimit_Value;
             CLAHE_Data.TilesGridSize = new OpenCvSharp.Size((int)TilesGridSize_Value, (int)TilesGridSize_Value);
             CLAHE_Data.Apply(matrix_raw_amplitude, matrix_CLAHE_applied_amplitude);
@@ -46,7 +46,7 @@ namespace Viewer_D2.Models
         public static BitmapImage GenerateFlatImage3D(bool _isCheckedDepthData, bool _isCheckedAmplitudeData)
         {
             // Flat Image Data를 추출하여 Image 로딩하는 방식
-            var bitmap = new Bitmap((int)VIEWER_Const.ARRAY_X, (int)VIEWER_Const.ARRAY_Y, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using var bitmap = new Bitmap((int)VIEWER_Const.ARRAY_X, (int)VIEWER_Const.ARRAY_Y, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             var bmData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, (int)VIEWER_Const.ARRAY_X, (int)VIEWER_Const.ARRAY_Y), System.Drawing.Imaging.ImageLockMode.ReadWrite, bitmap.PixelFormat);
             var ptr = bmData.Scan0;
             var ptrBitmap = Math.Abs(bmData.Stride) * VIEWER_Const.ARRAY_Y;
@@ -139,7 +139,7 @@ namespace Viewer_D2.Models
                     int ptrCompare = (int)(X * 4 + Y * VIEWER_Const.ARRAY_X * 4);
                     int pixel = X + Y * (int)VIEWER_Const.ARRAY_X;
                     int distanceThreeD = RENVITRA_Driver.distance_buffer_3d[pixel];
-                    int amplitudeIdx = ((int)(_amplitude_data.At<byte>(0, pixel) / amplitudeStepBand) >= color_map.Count) ? color_map.Count - 1 : (int)(_amplitude_data.At<byte>(0, pixel) / amplitudeStepBand);
+                    int amplitudeIdx = ((int)(_amplitude_data.At<byte>(Y, X) / amplitudeStepBand) >= color_map.Count) ? color_map.Count - 1 : (int)(_amplitude_data.At<byte>(Y, X) / amplitudeStepBand);
 
                     if (distanceThreeD == D2_Const.ADC_OVERFLOW_3D)
                     {

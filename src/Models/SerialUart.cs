@@ -66,9 +66,15 @@ namespace Viewer_D2.Models
         {
             if (_serial_port.IsOpen)
             {
-                SendStopCommand();
-                _serial_port.Close();
-                _serial_port.Dispose();
+                try
+                {
+                    SendStopCommand();
+                }
+                finally
+                {
+                    _serial_port.Close();
+                    _serial_port.Dispose();
+                }
             }
         }
 

@@ -47,6 +47,7 @@ namespace Viewer_D2.ViewModels
         public Canvas2DViewModel()
         {
             display_pointcloud_2d_thread = new Thread(ProcessDrawing2D);
+            display_pointcloud_2d_thread.IsBackground = true;
             display_pointcloud_2d_thread.Start();
 
             Canvas2D_Utils.SetInitialUIValue();

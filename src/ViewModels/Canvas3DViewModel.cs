@@ -63,6 +63,7 @@ namespace Viewer_D2.ViewModels
         public Canvas3DViewModel()
         {
             display_flat_image_thread = new Thread(ProcessDrawing3D);
+            display_flat_image_thread.IsBackground = true;
             display_flat_image_thread.Start();
 
             InitComboBoxFor3D();
@@ -591,13 +592,13 @@ namespace Viewer_D2.ViewModels
         {
             while (true)
             {
-                if (DistanceProcessor.hasDepthData3D)
+                if (DistanceProcessor.hasDepthData3D && !Canvas3D_Utils.IsPointCloudMode)
                 {
                     DrawFlatImage3D();
                     DistanceProcessor.hasDepthData3D = false;
                 }
 
-                if (DistanceProcessor.hasDepthAndAmplitudeData3D)
+                if (DistanceProcessor.hasDepthAndAmplitudeData3D && !Canvas3D_Utils.IsPointCloudMode)
                 {
                     DrawFlatImage3D();
                     DistanceProcessor.hasDepthAndAmplitudeData3D = false;
@@ -661,7 +662,8 @@ namespace Viewer_D2.ViewModels
 #region Draw Flat image
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
-                        BitmapImage bitmapImage = ColorEncodedDepthAmplitude.ConvertBitmapToBitmapImage(ColorEncodedDepthAmplitude.GenerateFlatImage3D(IsCheckedDepthData, IsCheckedAmplitudeData));
+                        using System.Drawing.Bitmap flatImage = ColorEncodedDepthAmplitude.GenerateFlatImage3D(IsCheckedDepthData, IsCheckedAmplitudeData);
+                        BitmapImage bitmapImage = ColorEncodedDepthAmplitude.ConvertBitmapToBitmapImage(flatImage);
                         Canvas_FlatImage3D_Source = bitmapImage;
                     }));
                     Logger.WriteLogData3D(); // For Debug Log
@@ -681,7 +683,7 @@ namespace Viewer_D2.ViewModels
             {
                 ColorSpectrum_Visibility = Visibility.Visible;
 
-                Canvas_FlatImage3D_Visibility = Visibility.Visible;
+                Canvas_FlatImage3D_Visibility = Canvas3D_Utils.IsPointCloudMode ? Visibility.Hidden : Visibility.Visible;
             }
 
             else

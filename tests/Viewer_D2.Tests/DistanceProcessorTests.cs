@@ -120,5 +120,39 @@ namespace Viewer_D2.Tests
             Receive3D(distances, true);
             Assert.InRange(DistanceProcessor.distance_buffer_3d[9599], 1100, 1109);
         }
+
+        [Fact]
+        public void KalmanFilter_InRenvitraDriver_FiltersEachPixelWithItsOwnState()
+        {
+            RENVITRA_KalmanFilter.Instance.InitKalmanFilter();
+            int[] noise = { 12, -9, 15, -14, 6, -11, 13, -7, 10, -15 };
+            ushort[] distances = new ushort[9600];
+
+            // 30 depth frames, then 30 depth and amplitude frames on a new connection
+            for (int frame = 0; frame < 60; ++frame)
+            {
+                Array.Fill(distances, (ushort)(1000 + noise[frame % noise.Length]));
+                if (frame % 30 == 0)
+                {
+                    RENVITRA_Driver.InitDataControl();
+                }
+
+                byte[] packet = frame < 30 ? SensorPackets.Packet3D(0, 0, distances) : SensorPackets.Packet3D(0, 0, distances, new byte[9600]);
+                RENVITRA_Driver.CheckBufferStatus(packet, packet[5]);
+                if (frame < 30)
+                {
+                    RENVITRA_Driver.GetDistanceArray3D(ref packet, true);
+                }
+                else
+                {
+                    RENVITRA_Driver.GetDistanceAndAmplitudeArray3D(ref packet, true);
+                }
+
+                if (frame == 29 || frame == 59)
+                {
+                    Assert.InRange(RENVITRA_Driver.distance_buffer_3d[9599], 997, 1003);
+                }
+            }
+        }
     }
 }

@@ -46,6 +46,19 @@ namespace Viewer_D2.Tests
         }
 
         [Fact]
+        public void CloseAfterTheSensorIsUnplugged_StillClosesThePort()
+        {
+            PseudoTerminal sensor = new PseudoTerminal();
+            SerialUart.Instance.OpenSerialPort(sensor.PortName, "3000000");
+            Assert.True(SerialUart.Instance.IsOpened());
+
+            // the stop request can't be written any more: connecting again still closes the port
+            sensor.Dispose();
+            SerialUart.Instance.OpenSerialPort(sensor.PortName, "3000000");
+            Assert.False(SerialUart.Instance.IsOpened());
+        }
+
+        [Fact]
         public void ReceivedPackets_ReachTheBuffers_AndRaiseTheirFlags()
         {
             using PseudoTerminal sensor = new PseudoTerminal();

@@ -10,6 +10,27 @@ namespace Viewer_D2.Tests
 {
     public class MsgQueueSenderTests
     {
+        private static TcpClient Accept(TcpListener listener)
+        {
+            Task<TcpClient> accepting = listener.AcceptTcpClientAsync();
+            Assert.True(accepting.Wait(5000));
+            accepting.Result.GetStream().ReadTimeout = 5000;
+            return accepting.Result;
+        }
+
+        // Text that the server reads, until it ends with the given text
+        private static string Receive(TcpClient server_side, string ending)
+        {
+            StringBuilder received = new StringBuilder();
+            byte[] buffer = new byte[64];
+            int count;
+            while (!received.ToString().EndsWith(ending) && (count = server_side.GetStream().Read(buffer, 0, buffer.Length)) > 0)
+            {
+                received.Append(Encoding.UTF8.GetString(buffer, 0, count));
+            }
+            return received.ToString();
+        }
+
         [Fact]
         public void Distance_ReachesLocalServer_OnlyWhileSendingIsOn()
         {
@@ -26,13 +47,13 @@ namespace Viewer_D2.Tests
                 MsgQueue_Sender.Instance.ToggleEnableSendMSMQ2D();
                 MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(1234);
 
-                Task<TcpClient> accepting = listener.AcceptTcpClientAsync();
-                Assert.True(accepting.Wait(5000));
-                using TcpClient server_side = accepting.Result;
-                NetworkStream stream = server_side.GetStream();
-                stream.ReadTimeout = 5000;
-                byte[] received = new byte[16];
-                Assert.Equal("1234", Encoding.UTF8.GetString(received, 0, stream.Read(received, 0, received.Length)));
+                using TcpClient server_side = Accept(listener);
+                Assert.Equal("1234\n", Receive(server_side, "\n"));
+
+                // values in sequence stay apart
+                MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(1240);
+                MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(1250);
+                Assert.Equal("1240\n1250\n", Receive(server_side, "1250\n"));
 
                 MsgQueue_Sender.Instance.ToggleEnableSendMSMQ2D();
                 MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(5678);
@@ -43,6 +64,31 @@ namespace Viewer_D2.Tests
             {
                 MsgQueue_Sender.Instance.ResetEnableMSMQStatus();
                 MsgQueue_Sender.Instance.DisconnectIPC();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void MsgQueueSender_KeepsValuesInSequenceApart()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 80);
+            listener.Start();
+            MsgQueueSender.Instance.ToggleEnableSocketSend3D();
+
+            try
+            {
+                MsgQueueSender.Instance.SendDepthDataIfEnabled3D(1234);
+                using TcpClient server_side = Accept(listener);
+                Thread.Sleep(300);
+
+                MsgQueueSender.Instance.SendDepthDataIfEnabled3D(1240);
+                MsgQueueSender.Instance.SendDepthDataIfEnabled3D(1250);
+                Assert.EndsWith("1240\n1250\n", Receive(server_side, "1250\n"));
+            }
+            finally
+            {
+                MsgQueueSender.Instance.ResetEnableSocketStatus();
+                MsgQueueSender.Instance.DisconnectIPC();
                 listener.Stop();
             }
         }
