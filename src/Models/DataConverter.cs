@@ -15,8 +15,8 @@ namespace Viewer_D2.Models
         }
         public static string ExtractNonNumericCharacter(string Data)
         {
-            string patten = "[^0-9]+";
-            return Regex.Replace(Data, patten, "");
+            string pattern = "[^0-9]+";
+            return Regex.Replace(Data, pattern, "");
         }
 
         public static string ExtractSignedDigit(string Data)

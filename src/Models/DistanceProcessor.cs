@@ -124,7 +124,7 @@ namespace Viewer_D2.Models
             }
         }
 
-        public static void GetDistanceAndAmplitudeArray3D(ref byte[] received_buffer_3d, bool eanble_kalman_filter)
+        public static void GetDistanceAndAmplitudeArray3D(ref byte[] received_buffer_3d, bool enable_kalman_filter)
         {
             byte _first_byte, _second_byte, _third_byte, _low_amplitude_value, _high_amplitude_value;
             UInt16 _first_distance_value, _second_distance_value;
@@ -153,7 +153,7 @@ namespace Viewer_D2.Models
                 _first_distance_value = (UInt16)((_first_byte << 4) | (_second_byte >> 4));
                 _second_distance_value = (UInt16)(((_second_byte & 0xf) << 8) | _third_byte);
 
-                if (eanble_kalman_filter)
+                if (enable_kalman_filter)
                 {
                     distance_buffer_3d[array_index] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index++, _first_distance_value);
                     distance_buffer_3d[array_index] = KalmanFiltering.Instance.ApplyKalmanFiltering(array_index++, _second_distance_value);

@@ -111,7 +111,7 @@ namespace Viewer_D2.Models
         }
 
         // Depth + Amplitude(#8 5ch Data)
-        public static void GetDistanceAndAmplitudeArray3D(ref byte[] _received_buffer_3d, bool _eanble_kalman_filter)
+        public static void GetDistanceAndAmplitudeArray3D(ref byte[] _received_buffer_3d, bool _enable_kalman_filter)
         {
             byte lower_byte1, middle_byte1, upper_byte1;
             byte first_amplitude, second_amplitude;
@@ -135,7 +135,7 @@ namespace Viewer_D2.Models
                 distance_value2 = (ushort)(((middle_byte1 & 0x0F) << 8) | upper_byte1);
 
                 /* Kalman Filter Logic */
-                if (_eanble_kalman_filter)
+                if (_enable_kalman_filter)
                 {
                     distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value1);
                     distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value2);

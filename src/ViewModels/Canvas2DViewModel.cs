@@ -327,24 +327,24 @@ namespace Viewer_D2.ViewModels
             DrawingVisual dv = new DrawingVisual();
             DrawingContext dc = dv.RenderOpen();
 
-            double Distace_Degree;
-            double Distace_Radian;
-            double Distace;
+            double Distance_Degree;
+            double Distance_Radian;
+            double Distance;
 
             double x_Point;
             double y_Point;
 
-            Distace_Degree = 0;
+            Distance_Degree = 0;
 
             for (byte data_index = 0; data_index < DistanceProcessor.DATA_LENGTH_2D; ++data_index)
             {
-                Distace = DistanceProcessor.distance_buffer_2d[data_index] * Canvas2D_Utils.LengthRatioOnCanvas2D;
-                Distace_Radian = ((D2_Const.HORIZONTAL_ANGLE / 2 * -1) + Distace_Degree) * Math.PI / VIEWER_Const.HALF_ANGLE;
+                Distance = DistanceProcessor.distance_buffer_2d[data_index] * Canvas2D_Utils.LengthRatioOnCanvas2D;
+                Distance_Radian = ((D2_Const.HORIZONTAL_ANGLE / 2 * -1) + Distance_Degree) * Math.PI / VIEWER_Const.HALF_ANGLE;
 
-                x_Point = 482 + (Math.Sin(Distace_Radian) * Distace);
-                y_Point = (516 - VIEWER_Const.EMPTY_SPACE) - (Math.Cos(Distace_Radian) * Distace);
+                x_Point = 482 + (Math.Sin(Distance_Radian) * Distance);
+                y_Point = (516 - VIEWER_Const.EMPTY_SPACE) - (Math.Cos(Distance_Radian) * Distance);
 
-                Distace_Degree += D2_Const.ANGLE_INCREMENT_2D;
+                Distance_Degree += D2_Const.ANGLE_INCREMENT_2D;
 
                 if (DistanceProcessor.distance_buffer_2d[data_index] < D2_Const.DISTANCE_MAX_VALUE_2D)
                 {
@@ -541,10 +541,10 @@ namespace Viewer_D2.ViewModels
             _distance_2d_tag = new ObservableCollection<TextBlock>();
 
             Canvas2D_Utils.DistanceInfoArray.Add(
-                Canvas2D_Utils.GenerateDistanceTextBlcok(GraphCenterPoint.X, GraphCenterPoint.Y, 0)
+                Canvas2D_Utils.GenerateDistanceTextBlock(GraphCenterPoint.X, GraphCenterPoint.Y, 0)
             );
             Canvas2D_Utils.DistanceInfoArray.Add(
-                Canvas2D_Utils.GenerateDistanceTextBlcok(GraphCenterPoint.X + tmp_x1, GraphCenterPoint.Y - tmp_y1, Canvas2D_Utils.MaxDistanceValueOnCanvas2D)
+                Canvas2D_Utils.GenerateDistanceTextBlock(GraphCenterPoint.X + tmp_x1, GraphCenterPoint.Y - tmp_y1, Canvas2D_Utils.MaxDistanceValueOnCanvas2D)
             );
 
             // Draw Arc Segment
@@ -566,7 +566,7 @@ namespace Viewer_D2.ViewModels
                 DistanceValue_D2 = DistanceValue_D2 - TargetDistance_Value_D2_MAX;
 
                 Canvas2D_Utils.DistanceInfoArray.Add(
-                    Canvas2D_Utils.GenerateDistanceTextBlcok(tmp_x2, tmp_y2, DistanceValue_D2)
+                    Canvas2D_Utils.GenerateDistanceTextBlock(tmp_x2, tmp_y2, DistanceValue_D2)
                 );
             }
 
@@ -614,7 +614,7 @@ namespace Viewer_D2.ViewModels
             return arc_geometry;
         }
 
-        public static TextBlock GenerateDistanceTextBlcok(double position_x, double position_y, double distance_value)
+        public static TextBlock GenerateDistanceTextBlock(double position_x, double position_y, double distance_value)
         {
             TextBlock distance_text = new TextBlock
             {

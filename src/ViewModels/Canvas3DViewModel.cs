@@ -20,7 +20,7 @@ namespace Viewer_D2.ViewModels
     public class Canvas3DViewModel : ViewModelBase
     {
         private ImageSource _canvas_flat_image_3d;
-        string _distance_start_text = string .Format("{0:#,0}", 0);
+        string _distance_start_text = string.Format("{0:#,0}", 0);
         string _distance_middle_text = string.Format("{0:#,0}", D2_Const.DISTANCE_MAX_VALUE_3D / 2.0);
         string _distance_end_text = string.Format("{0:#,0}", D2_Const.DISTANCE_MAX_VALUE_3D);
         bool _is_checked_depth_data = true;
@@ -37,7 +37,7 @@ namespace Viewer_D2.ViewModels
         byte _pixel_size_value;
         sbyte _color_scheme_selected_index;
         Visibility _canvas_flat_image_3d_visibility;
-        Visibility _canvas_point_ploud_3d_visibility = Visibility.Hidden;
+        Visibility _canvas_point_cloud_3d_visibility = Visibility.Hidden;
         Visibility _color_spectrum_visibility = Visibility.Hidden;
         readonly Thread display_flat_image_thread;
 
@@ -297,10 +297,10 @@ namespace Viewer_D2.ViewModels
 
         public Visibility Canvas_PointCloud3D_Visibility
         {
-            get => _canvas_point_ploud_3d_visibility; 
+            get => _canvas_point_cloud_3d_visibility; 
             set
             {
-                _canvas_point_ploud_3d_visibility = value;
+                _canvas_point_cloud_3d_visibility = value;
                 OnPropertyChanged("Canvas_PointCloud3D_Visibility");
             }
         }
@@ -486,11 +486,11 @@ namespace Viewer_D2.ViewModels
         {
             int hEyeRadius = 6000;
             double yawRadian = RENVITRA_Converter.ConvertDegreeToRadian(RENVITRA_SharpGL.GLMouse_YawAngle);
-            double pitchRaddian = RENVITRA_Converter.ConvertDegreeToRadian(RENVITRA_SharpGL.GLMouse_PitchAngle);
+            double pitchRadian = RENVITRA_Converter.ConvertDegreeToRadian(RENVITRA_SharpGL.GLMouse_PitchAngle);
 
-            double zoomX = -Math.Sin(yawRadian) * -Math.Cos(pitchRaddian) * hEyeRadius;
-            double zoomY = Math.Sin(pitchRaddian) * hEyeRadius;
-            double zoomZ = -Math.Cos(yawRadian) * -Math.Cos(pitchRaddian) * hEyeRadius;
+            double zoomX = -Math.Sin(yawRadian) * -Math.Cos(pitchRadian) * hEyeRadius;
+            double zoomY = Math.Sin(pitchRadian) * hEyeRadius;
+            double zoomZ = -Math.Cos(yawRadian) * -Math.Cos(pitchRadian) * hEyeRadius;
 
             if (e.Delta > 0)
             {
@@ -744,9 +744,9 @@ namespace Viewer_D2.ViewModels
 
         private static Color[] main_colors;
 
-        public static void DrawColorSpectrum(LinearGradientBrush color_spactrum, string color_mode)
+        public static void DrawColorSpectrum(LinearGradientBrush color_spectrum, string color_mode)
         {
-            color_spactrum.GradientStops.Clear();
+            color_spectrum.GradientStops.Clear();
 
             switch (color_mode)
             {
@@ -765,10 +765,10 @@ namespace Viewer_D2.ViewModels
 
             for (byte index = 0; index < main_colors.Length; index++)
             {
-                color_spactrum.GradientStops.Add(new GradientStop(main_colors[index], padding * (index)));
+                color_spectrum.GradientStops.Add(new GradientStop(main_colors[index], padding * (index)));
             }
 
-            RENVITRA_SharpGL.InitColorMap(color_spactrum.GradientStops, (byte)main_colors.Length);
+            RENVITRA_SharpGL.InitColorMap(color_spectrum.GradientStops, (byte)main_colors.Length);
         }
     }
 }
