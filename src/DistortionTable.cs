@@ -94,13 +94,13 @@ namespace Viewer_D2
                     double sine2 = pixel_y * (Math.Sin(real_angle) / Math.Sqrt((pixel_x * pixel_x) + (pixel_y * pixel_y)));
 
                     // calculate cosine of real_angle
-                    double cone = Math.Cos(real_angle);
+                    double cosine = Math.Cos(real_angle);
 
 
                     // set
                     _table_x[x, y] = sine;
                     _table_y[x, y] = sine2;
-                    _table_z[x, y] = cone;
+                    _table_z[x, y] = cosine;
                 }
             }
         }

@@ -108,19 +108,19 @@ namespace Viewer_D2.Models
 
             /***** Research-08 - Camera Angle *****/
             // Draw an each FoV Boxes
-            double height = 80;
-            double width = 30;
+            double width_half = 80;
+            double height_half = 30;
             double perimeter_angle_w = D2_Const.HORIZONTAL_ANGLE / 2d;
 
             /***** Research-08 - Camera Angle *****/
-            double view_height_radian = Math.Atan(height / D2_Const.FOCAL_LENGTH_3D);
-            double view_width_radian = Math.Atan(width / D2_Const.FOCAL_LENGTH_3D);
+            double view_width_radian = Math.Atan(width_half / D2_Const.FOCAL_LENGTH_3D);
+            double view_height_radian = Math.Atan(height_half / D2_Const.FOCAL_LENGTH_3D);
 
-            double view_height_angle = view_height_radian * (VIEWER_Const.HALF_ANGLE / Math.PI);
             double view_width_angle = view_width_radian * (VIEWER_Const.HALF_ANGLE / Math.PI);
+            double view_height_angle = view_height_radian * (VIEWER_Const.HALF_ANGLE / Math.PI);
 
-            double differenceA_H = perimeter_angle_w / view_height_angle;
-            double differenceA_V = D2_Const.VERTICAL_ANGLE / 2d / view_width_angle;
+            double differenceA_H = perimeter_angle_w / view_width_angle;
+            double differenceA_V = D2_Const.VERTICAL_ANGLE / 2d / view_height_angle;
 
             gl.Enable(OpenGL.GL_POINT_SMOOTH);
             gl.Begin(OpenGL.GL_POINTS);
@@ -135,7 +135,7 @@ namespace Viewer_D2.Models
                 if (DistanceProcessor.hasDepthAndAmplitudeData3D == false)
                 {
                     gl.End();
-                    DrawFoVGrid(gl, height, width, differenceA_H, differenceA_V);
+                    DrawFoVGrid(gl, width_half, height_half, differenceA_H, differenceA_V);
                     DrawAxisOpenGL(gl);
                     return gl;
                 }
@@ -157,7 +157,7 @@ namespace Viewer_D2.Models
 
             gl.End();
 
-            DrawFoVGrid(gl, height, width, differenceA_H, differenceA_V);
+            DrawFoVGrid(gl, width_half, height_half, differenceA_H, differenceA_V);
             DrawAxisOpenGL(gl);
 
             return gl;

@@ -36,32 +36,32 @@ namespace Viewer_D2.Models
             byte upper_byte = (byte)((duration_value & 0xFF00) >> 8);      // Since Byte size is upto 0xFF. if you want to get upper bytes, it needs to bit-shift.
 
             string bit_upper_byte = Convert.ToString(upper_byte, 2).PadLeft(8, '0');
-            string kalman_filtered_duration = string.Empty;
+            string new_bit_upper_byte = string.Empty;
 
             for (int idx = 0; idx < bit_upper_byte.Length; idx++)
             {
                 if (idx == 0) // Because Duration Max_Value is 8191 and Bl-MS2 only support for upto Bit-13(Index: 5).
                 {
-                    kalman_filtered_duration += "0";
+                    new_bit_upper_byte += "0";
                 }
                 else if (idx == 1)
                 {
                     if (hasCheckedPulseAutoMode)
                     {
-                        kalman_filtered_duration += "0";
+                        new_bit_upper_byte += "0";
                     }
                     else
                     {
-                        kalman_filtered_duration += "1";
+                        new_bit_upper_byte += "1";
                     }
                 }
                 else
                 {
-                    kalman_filtered_duration += $"{bit_upper_byte[idx]}";
+                    new_bit_upper_byte += $"{bit_upper_byte[idx]}";
                 }
             }
 
-            upper_byte = Convert.ToByte(kalman_filtered_duration, 2);
+            upper_byte = Convert.ToByte(new_bit_upper_byte, 2);
             byte[] bytes = new byte[2] { lower_byte, upper_byte };
 
             return bytes;

@@ -57,19 +57,19 @@ namespace Viewer_D2.Models
         public static void GetDistanceArray2D(ref byte[] _received_buffer_2d)
         {
             byte lower_byte, upper_byte;
-            byte tempCount = 0;
+            byte array_index = 0;
 
-            byte[] temp_array = new byte[PACKET_LENGTH_2D - 6];
-            System.Array.Copy(_received_buffer_2d, 6, temp_array, 0, temp_array.Length);
+            byte[] packet_data = new byte[PACKET_LENGTH_2D - 6];
+            System.Array.Copy(_received_buffer_2d, 6, packet_data, 0, packet_data.Length);
 
-            timestamp_mode_2d = (short)((temp_array[1] << 8) & 0XFF00 | temp_array[0]);
-            temperature_mode_2d = (short)((temp_array[3] << 8) & 0XFF00 | temp_array[2]);
+            timestamp_mode_2d = (short)((packet_data[1] << 8) & 0XFF00 | packet_data[0]);
+            temperature_mode_2d = (short)((packet_data[3] << 8) & 0XFF00 | packet_data[2]);
 
-            for (ushort idx = 4; idx < temp_array.Length - 1; idx += 2)
+            for (ushort idx = 4; idx < packet_data.Length - 1; idx += 2)
             {
-                lower_byte = temp_array[idx];
-                upper_byte = temp_array[idx + 1];
-                distance_buffer_2d[tempCount++] = (ushort)((upper_byte << 8) & 0XFF00 | lower_byte);
+                lower_byte = packet_data[idx];
+                upper_byte = packet_data[idx + 1];
+                distance_buffer_2d[array_index++] = (ushort)((upper_byte << 8) & 0XFF00 | lower_byte);
             }
         }
 
@@ -78,34 +78,34 @@ namespace Viewer_D2.Models
         {
             byte lower_byte, middle_byte, upper_byte;
             ushort distance_value1, distance_value2;
-            ushort tempCount = 0;
+            ushort array_index = 0;
 
-            byte[] temp_array = new byte[PACKET_LENGTH_3D - 6];
-            System.Array.Copy(_received_buffer_3d, 6, temp_array, 0, temp_array.Length);
+            byte[] packet_data = new byte[PACKET_LENGTH_3D - 6];
+            System.Array.Copy(_received_buffer_3d, 6, packet_data, 0, packet_data.Length);
             
-            timestamp_mode_3d = (short)((temp_array[1] << 8) & 0XFF00 | temp_array[0]);
-            temperature_mode_3d = (short)((temp_array[3] << 8) & 0XFF00 | temp_array[2]);
+            timestamp_mode_3d = (short)((packet_data[1] << 8) & 0XFF00 | packet_data[0]);
+            temperature_mode_3d = (short)((packet_data[3] << 8) & 0XFF00 | packet_data[2]);
 
             // Distance Data(12Bits) Extraction with PARSING from Raw 3ch Data
             // [8Bits] | [4Bits] + [4Bits] | [8Bits]
-            for (ushort idx = 4; idx < temp_array.Length - 1; idx += 3)
+            for (ushort idx = 4; idx < packet_data.Length - 1; idx += 3)
             {
-                lower_byte = temp_array[idx];
-                middle_byte = temp_array[idx + 1];
-                upper_byte = temp_array[idx + 2];
+                lower_byte = packet_data[idx];
+                middle_byte = packet_data[idx + 1];
+                upper_byte = packet_data[idx + 2];
                 distance_value1 = (ushort)((lower_byte << 4) | (middle_byte >> 4));
                 distance_value2 = (ushort)(((middle_byte & 0x0F) << 8) | upper_byte);
                 
                 /* Kalman Filter Logic */
                 if (_enable_kalman_filter)
                 {
-                    distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value1);
-                    distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value2);                    
+                    distance_buffer_3d[array_index] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(array_index++, distance_value1);
+                    distance_buffer_3d[array_index] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(array_index++, distance_value2);                    
                 }
                 else
                 {
-                    distance_buffer_3d[tempCount++] = distance_value1;
-                    distance_buffer_3d[tempCount++] = distance_value2;
+                    distance_buffer_3d[array_index++] = distance_value1;
+                    distance_buffer_3d[array_index++] = distance_value2;
                 }
             }
         }
@@ -116,39 +116,39 @@ namespace Viewer_D2.Models
             byte lower_byte1, middle_byte1, upper_byte1;
             byte first_amplitude, second_amplitude;
             ushort distance_value1, distance_value2;
-            ushort tempCount = 0, tempCount2 = 0;
+            ushort array_index = 0, amplitude_index = 0;
 
-            byte[] temp_array = new byte[PACKET_LENGTH_3D - 6];
-            System.Array.Copy(_received_buffer_3d, 6, temp_array, 0, temp_array.Length);
+            byte[] packet_data = new byte[PACKET_LENGTH_3D - 6];
+            System.Array.Copy(_received_buffer_3d, 6, packet_data, 0, packet_data.Length);
             
-            timestamp_mode_3d = (short)((temp_array[1] << 8) & 0XFF00 | temp_array[0]);
-            temperature_mode_3d = (short)((temp_array[3] << 8) & 0XFF00 | temp_array[2]);
+            timestamp_mode_3d = (short)((packet_data[1] << 8) & 0XFF00 | packet_data[0]);
+            temperature_mode_3d = (short)((packet_data[3] << 8) & 0XFF00 | packet_data[2]);
 
-            for (ushort idx = 4; idx < temp_array.Length - 1; idx += 5)
+            for (ushort idx = 4; idx < packet_data.Length - 1; idx += 5)
             {
-                lower_byte1 = temp_array[idx];
-                middle_byte1 = temp_array[idx + 1];
-                upper_byte1 = temp_array[idx + 2];
-                first_amplitude = temp_array[idx + 3];
-                second_amplitude = temp_array[idx + 4];
+                lower_byte1 = packet_data[idx];
+                middle_byte1 = packet_data[idx + 1];
+                upper_byte1 = packet_data[idx + 2];
+                first_amplitude = packet_data[idx + 3];
+                second_amplitude = packet_data[idx + 4];
                 distance_value1 = (ushort)((lower_byte1 << 4) | ((middle_byte1 >> 4)));
                 distance_value2 = (ushort)(((middle_byte1 & 0x0F) << 8) | upper_byte1);
 
                 /* Kalman Filter Logic */
                 if (_enable_kalman_filter)
                 {
-                    distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value1);
-                    distance_buffer_3d[tempCount] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(tempCount++, distance_value2);
+                    distance_buffer_3d[array_index] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(array_index++, distance_value1);
+                    distance_buffer_3d[array_index] = RENVITRA_KalmanFilter.Instance.ApplyKalmanFiltering(array_index++, distance_value2);
                 }
                 else
                 {
-                    distance_buffer_3d[tempCount++] = distance_value1;
-                    distance_buffer_3d[tempCount++] = distance_value2;
+                    distance_buffer_3d[array_index++] = distance_value1;
+                    distance_buffer_3d[array_index++] = distance_value2;
                 }
                 
                 // Save Amplitude Value
-                amplitude_buffer_3d[tempCount2++] = first_amplitude;
-                amplitude_buffer_3d[tempCount2++] = second_amplitude;
+                amplitude_buffer_3d[amplitude_index++] = first_amplitude;
+                amplitude_buffer_3d[amplitude_index++] = second_amplitude;
             }
         }
         

@@ -49,8 +49,8 @@ namespace Viewer_D2.Models
             using var bitmap = new Bitmap((int)VIEWER_Const.ARRAY_X, (int)VIEWER_Const.ARRAY_Y, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             var bmData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, (int)VIEWER_Const.ARRAY_X, (int)VIEWER_Const.ARRAY_Y), System.Drawing.Imaging.ImageLockMode.ReadWrite, bitmap.PixelFormat);
             var ptr = bmData.Scan0;
-            var ptrBitmap = Math.Abs(bmData.Stride) * VIEWER_Const.ARRAY_Y;
-            byte[] color_array = new byte[ptrBitmap];
+            var totalBytes = Math.Abs(bmData.Stride) * VIEWER_Const.ARRAY_Y;
+            byte[] color_array = new byte[totalBytes];
 
             if (_isCheckedDepthData)
             {
@@ -73,7 +73,7 @@ namespace Viewer_D2.Models
                 }
             }
 
-            Marshal.Copy(color_array, 0, ptr, ptrBitmap);
+            Marshal.Copy(color_array, 0, ptr, totalBytes);
             bitmap.UnlockBits(bmData);
 
             using (MemoryStream memory = new MemoryStream())
@@ -98,31 +98,31 @@ namespace Viewer_D2.Models
             {
                 for (byte X = 0; X < VIEWER_Const.ARRAY_X; X++)
                 {
-                    int ptrCompare = (int)(X * 4 + Y * VIEWER_Const.ARRAY_X * 4);
+                    int flatImageIndex = (int)(X * 4 + Y * VIEWER_Const.ARRAY_X * 4);
                     int pixel = X + Y * (int)VIEWER_Const.ARRAY_X;
                     int distanceThreeD = RENVITRA_Driver.distance_buffer_3d[pixel];
                     int idx = ((int)(distanceThreeD / distanceStepBand) >= color_map.Count) ? color_map.Count - 1 : (int)(distanceThreeD / distanceStepBand);
 
                     if (distanceThreeD == D2_Const.ADC_OVERFLOW_3D)
                     {
-                        _color_array[ptrCompare + 0] = VIEWER_Const.ADC_OVERFLOW_COLOR.B;
-                        _color_array[ptrCompare + 1] = VIEWER_Const.ADC_OVERFLOW_COLOR.G;
-                        _color_array[ptrCompare + 2] = VIEWER_Const.ADC_OVERFLOW_COLOR.R;
-                        _color_array[ptrCompare + 3] = VIEWER_Const.ADC_OVERFLOW_COLOR.A;
+                        _color_array[flatImageIndex + 0] = VIEWER_Const.ADC_OVERFLOW_COLOR.B;
+                        _color_array[flatImageIndex + 1] = VIEWER_Const.ADC_OVERFLOW_COLOR.G;
+                        _color_array[flatImageIndex + 2] = VIEWER_Const.ADC_OVERFLOW_COLOR.R;
+                        _color_array[flatImageIndex + 3] = VIEWER_Const.ADC_OVERFLOW_COLOR.A;
                     }   
                     else if (distanceThreeD == D2_Const.SATURATION_VALUE_3D)
                     {
-                        _color_array[ptrCompare + 0] = VIEWER_Const.SATURATION_COLOR.B;
-                        _color_array[ptrCompare + 1] = VIEWER_Const.SATURATION_COLOR.G;
-                        _color_array[ptrCompare + 2] = VIEWER_Const.SATURATION_COLOR.R;
-                        _color_array[ptrCompare + 3] = VIEWER_Const.SATURATION_COLOR.A;
+                        _color_array[flatImageIndex + 0] = VIEWER_Const.SATURATION_COLOR.B;
+                        _color_array[flatImageIndex + 1] = VIEWER_Const.SATURATION_COLOR.G;
+                        _color_array[flatImageIndex + 2] = VIEWER_Const.SATURATION_COLOR.R;
+                        _color_array[flatImageIndex + 3] = VIEWER_Const.SATURATION_COLOR.A;
                     }
                     else if (distanceThreeD < D2_Const.DISTANCE_MAX_VALUE_3D)
                     {
-                        _color_array[ptrCompare + 0] = color_map[idx].B;
-                        _color_array[ptrCompare + 1] = color_map[idx].G;
-                        _color_array[ptrCompare + 2] = color_map[idx].R;
-                        _color_array[ptrCompare + 3] = color_map[idx].A;
+                        _color_array[flatImageIndex + 0] = color_map[idx].B;
+                        _color_array[flatImageIndex + 1] = color_map[idx].G;
+                        _color_array[flatImageIndex + 2] = color_map[idx].R;
+                        _color_array[flatImageIndex + 3] = color_map[idx].A;
                     }
                 }
             }
@@ -136,31 +136,31 @@ namespace Viewer_D2.Models
             {
                 for (byte X = 0; X < VIEWER_Const.ARRAY_X; X++)
                 {
-                    int ptrCompare = (int)(X * 4 + Y * VIEWER_Const.ARRAY_X * 4);
+                    int flatImageIndex = (int)(X * 4 + Y * VIEWER_Const.ARRAY_X * 4);
                     int pixel = X + Y * (int)VIEWER_Const.ARRAY_X;
                     int distanceThreeD = RENVITRA_Driver.distance_buffer_3d[pixel];
                     int amplitudeIdx = ((int)(_amplitude_data.At<byte>(Y, X) / amplitudeStepBand) >= color_map.Count) ? color_map.Count - 1 : (int)(_amplitude_data.At<byte>(Y, X) / amplitudeStepBand);
 
                     if (distanceThreeD == D2_Const.ADC_OVERFLOW_3D)
                     {
-                        _color_array[ptrCompare + 0] = VIEWER_Const.ADC_OVERFLOW_COLOR.B;
-                        _color_array[ptrCompare + 1] = VIEWER_Const.ADC_OVERFLOW_COLOR.G;
-                        _color_array[ptrCompare + 2] = VIEWER_Const.ADC_OVERFLOW_COLOR.R;
-                        _color_array[ptrCompare + 3] = VIEWER_Const.ADC_OVERFLOW_COLOR.A;
+                        _color_array[flatImageIndex + 0] = VIEWER_Const.ADC_OVERFLOW_COLOR.B;
+                        _color_array[flatImageIndex + 1] = VIEWER_Const.ADC_OVERFLOW_COLOR.G;
+                        _color_array[flatImageIndex + 2] = VIEWER_Const.ADC_OVERFLOW_COLOR.R;
+                        _color_array[flatImageIndex + 3] = VIEWER_Const.ADC_OVERFLOW_COLOR.A;
                     }
                     else if (distanceThreeD == D2_Const.SATURATION_VALUE_3D)
                     {
-                        _color_array[ptrCompare + 0] = VIEWER_Const.SATURATION_COLOR.B;
-                        _color_array[ptrCompare + 1] = VIEWER_Const.SATURATION_COLOR.G;
-                        _color_array[ptrCompare + 2] = VIEWER_Const.SATURATION_COLOR.R;
-                        _color_array[ptrCompare + 3] = VIEWER_Const.SATURATION_COLOR.A;
+                        _color_array[flatImageIndex + 0] = VIEWER_Const.SATURATION_COLOR.B;
+                        _color_array[flatImageIndex + 1] = VIEWER_Const.SATURATION_COLOR.G;
+                        _color_array[flatImageIndex + 2] = VIEWER_Const.SATURATION_COLOR.R;
+                        _color_array[flatImageIndex + 3] = VIEWER_Const.SATURATION_COLOR.A;
                     }
                     else if (distanceThreeD < D2_Const.DISTANCE_MAX_VALUE_3D)
                     {
-                        _color_array[ptrCompare + 0] = color_map[amplitudeIdx].B;
-                        _color_array[ptrCompare + 1] = color_map[amplitudeIdx].G;
-                        _color_array[ptrCompare + 2] = color_map[amplitudeIdx].R;
-                        _color_array[ptrCompare + 3] = color_map[amplitudeIdx].A;
+                        _color_array[flatImageIndex + 0] = color_map[amplitudeIdx].B;
+                        _color_array[flatImageIndex + 1] = color_map[amplitudeIdx].G;
+                        _color_array[flatImageIndex + 2] = color_map[amplitudeIdx].R;
+                        _color_array[flatImageIndex + 3] = color_map[amplitudeIdx].A;
                     }
                 }
             }
