@@ -99,7 +99,7 @@ namespace Viewer_D2.Models
                     int flatImageIndex = x * 4 + y * D2_Const.MAX_X_ANGLE_DIRECTION * 4;
                     int indexDistance = x + y * D2_Const.MAX_X_ANGLE_DIRECTION;
 
-                    int distance_value = (int)DistanceProcessor.distance_buffer_3d[indexDistance];
+                    int distance_value = DistanceProcessor.distance_buffer_3d[indexDistance];
                     int indexColor = ((int)(distance_value / rate_for_color_mapping)) >= Canvas3D_Utils.color_map.Count ? Canvas3D_Utils.color_map.Count - 1 : (int)(distance_value / rate_for_color_mapping);
 
                     if (distance_value == D2_Const.ADC_OVERFLOW_3D)
@@ -138,7 +138,7 @@ namespace Viewer_D2.Models
                     int flatImageIndex = x * 4 + y * D2_Const.MAX_X_ANGLE_DIRECTION * 4;
                     int indexDistance = x + y * D2_Const.MAX_X_ANGLE_DIRECTION;
 
-                    int distance_value = (int)DistanceProcessor.distance_buffer_3d[indexDistance];
+                    int distance_value = DistanceProcessor.distance_buffer_3d[indexDistance];
                     int indexColor = ((int)(amplitude_data.At<byte>(y, x) / rate_for_color_mapping)) >= Canvas3D_Utils.color_map.Count ? Canvas3D_Utils.color_map.Count - 1 : (int)(amplitude_data.At<byte>(y, x) / rate_for_color_mapping);
 
                     if (distance_value == D2_Const.ADC_OVERFLOW_3D)

@@ -177,7 +177,7 @@ namespace Viewer_D2.Models
                 case 1:
                     if (hasCheckedBuffer2D == false)
                     {
-                        PACKET_LENGTH_2D = Convert.ToInt32((packet_data[4] << 8 | packet_data[3]));
+                        PACKET_LENGTH_2D = packet_data[4] << 8 | packet_data[3];
                         DATA_LENGTH_2D = (Int32)(PACKET_LENGTH_2D / 2.0) - 2;
                         PACKET_LENGTH_2D += 6; // total packet length = packet header + packet length + packet data + packet tailer
 
@@ -193,7 +193,7 @@ namespace Viewer_D2.Models
                 case 136:
                     if (hasCheckedBuffer3D == false)
                     {
-                        PACKET_LENGTH_3D =  Convert.ToInt32((packet_data[4] << 8 | packet_data[3]));
+                        PACKET_LENGTH_3D = packet_data[4] << 8 | packet_data[3];
 
                         // For 2D Distance and 1D Amplitude,
                         DATA_LENGTH_3D = 9600;

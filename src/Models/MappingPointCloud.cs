@@ -189,7 +189,7 @@ namespace Viewer_D2.Models
                     {
                         gl.Color((float)(Canvas3D_Utils.color_map[indexColor].R / 255d), (float)(Canvas3D_Utils.color_map[indexColor].G / 255d), (float)(Canvas3D_Utils.color_map[indexColor].B / 255d));
                         
-                        gl.Vertex4f((float)(pixelX), (float)(pixelY * -1), (float)(pixelZ * -1), (float)(2));
+                        gl.Vertex4f((float)(pixelX), (float)(pixelY * -1), (float)(pixelZ * -1), 2);
                         ManagePcdprocessor.AddPointcloud(new Pcdprocessor(pixelX, pixelY, pixelZ));
                     }
                     indexStride++;
@@ -217,7 +217,7 @@ namespace Viewer_D2.Models
                     {
                         gl.Color((float)(Canvas3D_Utils.color_map[indexColor].R / 255d), (float)(Canvas3D_Utils.color_map[indexColor].G / 255d), (float)(Canvas3D_Utils.color_map[indexColor].B / 255d));
 
-                        gl.Vertex4f((float)(pixelX), (float)(pixelY * -1), (float)(pixelZ * -1), (float)(2));
+                        gl.Vertex4f((float)(pixelX), (float)(pixelY * -1), (float)(pixelZ * -1), 2);
                     }
                     indexStride++;
                 }
@@ -235,9 +235,9 @@ namespace Viewer_D2.Models
             gl.Begin(OpenGL.GL_LINES);
             for (double i = 1; i <= (_gl_line_count); i++)
             {
-                double x_pixel_val = divide_width_length * (double)(i / _gl_line_count);
-                double y_pixel_val = divide_height_length * (double)(i / _gl_line_count);
-                double focal_length_val = focal_length * (double)(i / _gl_line_count);
+                double x_pixel_val = divide_width_length * (i / _gl_line_count);
+                double y_pixel_val = divide_height_length * (i / _gl_line_count);
+                double focal_length_val = focal_length * (i / _gl_line_count);
 
                 gl.Vertex(0, 0, 0);    // Top-Right Line
                 gl.Vertex(x_pixel_val, y_pixel_val, focal_length_val);

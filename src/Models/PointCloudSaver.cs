@@ -32,8 +32,7 @@ namespace Viewer_D2.Models
 
                 foreach (var point in _points)
                 {
-                    string line = string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", point.X, point.Y, point.Z);
-                    writer.WriteLine(line);
+                    writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", point.X, point.Y, point.Z));
                 }
             }
         }

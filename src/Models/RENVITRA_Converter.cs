@@ -8,24 +8,21 @@ namespace Viewer_D2.Models
         // Convert Degree to Radian
         public static double ConvertDegreeToRadian(double DegreeAngle)
         {
-            double radian_value = DegreeAngle * (Math.PI / VIEWER_Const.HALF_ANGLE);
-            return radian_value;
+            return DegreeAngle * (Math.PI / VIEWER_Const.HALF_ANGLE);
         }
 
         // Extract Non Numeric Character
         public static string ExtractNonNumericCharacter(string Data)
         {
             string non_numeric_char = "[^0-9]+";
-            string numeric_char = Regex.Replace(Data, non_numeric_char, "");
-            return numeric_char;
+            return Regex.Replace(Data, non_numeric_char, "");
         }
 
         // Extract Non Numeric & Sign Character(Plus & Minus)
         public static string ExtractSignedDigit(string Data)
         {
             string non_sign_numeric_char = @"[^0-9\+\-]+";
-            string signed_char = Regex.Replace(Data, non_sign_numeric_char, "");
-            return signed_char;
+            return Regex.Replace(Data, non_sign_numeric_char, "");
         }
 
         // Convert from Input Duration Value(UInt16) to Bytes
@@ -62,9 +59,7 @@ namespace Viewer_D2.Models
             }
 
             upper_byte = Convert.ToByte(new_bit_upper_byte, 2);
-            byte[] bytes = new byte[2] { lower_byte, upper_byte };
-
-            return bytes;
+            return new byte[2] { lower_byte, upper_byte };
         }
     }
 }

@@ -160,7 +160,7 @@ namespace Viewer_D2.Models
                 case (byte)PACKET_TYPE_Const.DISTANCE_INFO_PACKET:
                     if (!hasCheckedBuffer2D)
                     {
-                        PACKET_LENGTH_2D = System.Convert.ToInt32((_packet_data[4] << 8) | _packet_data[3]);
+                        PACKET_LENGTH_2D = (_packet_data[4] << 8) | _packet_data[3];
                         DATA_LENGTH_2D = (int)(PACKET_LENGTH_2D / 2.0) - 2;
                         PACKET_LENGTH_2D += 6;
 
@@ -175,7 +175,7 @@ namespace Viewer_D2.Models
                 case (byte)PACKET_TYPE_Const.DISTANCE_AMPLITUDE_INFO_PACKET:
                     if (!hasCheckedBuffer3D)
                     {
-                        PACKET_LENGTH_3D = System.Convert.ToInt32((_packet_data[4] << 8) | _packet_data[3]);
+                        PACKET_LENGTH_3D = (_packet_data[4] << 8) | _packet_data[3];
                         DATA_LENGTH_3D = VIEWER_Const.ARRAY_X * VIEWER_Const.ARRAY_Y;
                         PACKET_LENGTH_3D += 6;
 

@@ -48,12 +48,12 @@ namespace Viewer_D2.Models
                 else
                 {
                     Kalman_reinit(pKalman, (Int16)buffer_index, (Int16)data);
-                    kalman_filtered_data = (ushort)data;
+                    kalman_filtered_data = data;
                 }
             }
             else
             {
-                kalman_filtered_data = (ushort)data;
+                kalman_filtered_data = data;
             }
 
             return kalman_filtered_data;

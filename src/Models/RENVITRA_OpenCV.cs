@@ -39,15 +39,15 @@ namespace Viewer_D2.Models
         {
             using var CLAHE_Data = Cv2.CreateCLAHE();
             CLAHE_Data.ClipLimit = ClipLimit_Value;
-            CLAHE_Data.TilesGridSize = new OpenCvSharp.Size((int)TilesGridSize_Value, (int)TilesGridSize_Value);
+            CLAHE_Data.TilesGridSize = new OpenCvSharp.Size(TilesGridSize_Value, TilesGridSize_Value);
             CLAHE_Data.Apply(matrix_raw_amplitude, matrix_CLAHE_applied_amplitude);
         }
 
         public static BitmapImage GenerateFlatImage3D(bool _isCheckedDepthData, bool _isCheckedAmplitudeData)
         {
             // Flat Image Data를 추출하여 Image 로딩하는 방식
-            using var bitmap = new Bitmap((int)VIEWER_Const.ARRAY_X, (int)VIEWER_Const.ARRAY_Y, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            var bmData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, (int)VIEWER_Const.ARRAY_X, (int)VIEWER_Const.ARRAY_Y), System.Drawing.Imaging.ImageLockMode.ReadWrite, bitmap.PixelFormat);
+            using var bitmap = new Bitmap(VIEWER_Const.ARRAY_X, VIEWER_Const.ARRAY_Y, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            var bmData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, VIEWER_Const.ARRAY_X, VIEWER_Const.ARRAY_Y), System.Drawing.Imaging.ImageLockMode.ReadWrite, bitmap.PixelFormat);
             var ptr = bmData.Scan0;
             var totalBytes = Math.Abs(bmData.Stride) * VIEWER_Const.ARRAY_Y;
             byte[] color_array = new byte[totalBytes];
@@ -98,8 +98,8 @@ namespace Viewer_D2.Models
             {
                 for (byte X = 0; X < VIEWER_Const.ARRAY_X; X++)
                 {
-                    int flatImageIndex = (int)(X * 4 + Y * VIEWER_Const.ARRAY_X * 4);
-                    int pixel = X + Y * (int)VIEWER_Const.ARRAY_X;
+                    int flatImageIndex = X * 4 + Y * VIEWER_Const.ARRAY_X * 4;
+                    int pixel = X + Y * VIEWER_Const.ARRAY_X;
                     int distanceThreeD = RENVITRA_Driver.distance_buffer_3d[pixel];
                     int idx = ((int)(distanceThreeD / distanceStepBand) >= color_map.Count) ? color_map.Count - 1 : (int)(distanceThreeD / distanceStepBand);
 
@@ -136,8 +136,8 @@ namespace Viewer_D2.Models
             {
                 for (byte X = 0; X < VIEWER_Const.ARRAY_X; X++)
                 {
-                    int flatImageIndex = (int)(X * 4 + Y * VIEWER_Const.ARRAY_X * 4);
-                    int pixel = X + Y * (int)VIEWER_Const.ARRAY_X;
+                    int flatImageIndex = X * 4 + Y * VIEWER_Const.ARRAY_X * 4;
+                    int pixel = X + Y * VIEWER_Const.ARRAY_X;
                     int distanceThreeD = RENVITRA_Driver.distance_buffer_3d[pixel];
                     int amplitudeIdx = ((int)(_amplitude_data.At<byte>(Y, X) / amplitudeStepBand) >= color_map.Count) ? color_map.Count - 1 : (int)(_amplitude_data.At<byte>(Y, X) / amplitudeStepBand);
 

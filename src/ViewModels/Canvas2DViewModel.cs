@@ -288,8 +288,7 @@ namespace Viewer_D2.ViewModels
                     {
                         DisplayUIComponent2D(true);
 
-                        RenderTargetBitmap Canvas2D_Graph_Bitmap = GenerateGraphOnCanvas2D();
-                        Canvas2D_Graph = Canvas2D_Graph_Bitmap;
+                        Canvas2D_Graph = GenerateGraphOnCanvas2D();
                     }
                     else
                     {
@@ -309,8 +308,7 @@ namespace Viewer_D2.ViewModels
             {
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    RenderTargetBitmap renderTargetBitmap = GeneratePointCloud2D();
-                    Canvas_PointCloud2D = renderTargetBitmap;
+                    Canvas_PointCloud2D = GeneratePointCloud2D();
                 }));
 
                 Logger.WriteLogData2D();

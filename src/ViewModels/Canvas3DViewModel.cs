@@ -28,7 +28,7 @@ namespace Viewer_D2.ViewModels
         bool _enable_CLAHE_data = false;
         string _flat_image_distance_info_text;
         Thickness _distance_3d_box_position;
-        string _fov_text = string.Format("{0}˚", Math.Ceiling(D2_Const.HORIZONTAL_ANGLE)) ?? "";
+        string _fov_text = string.Format("{0}˚", Math.Ceiling(D2_Const.HORIZONTAL_ANGLE));
         string _eye_x_text = string.Format("{0}", Math.Ceiling(RENVITRA_SharpGL.LookAtEye_X));
         string _eye_y_text = string.Format("{0}", Math.Ceiling(RENVITRA_SharpGL.LookAtEye_Y));
         string _eye_z_text = string.Format("{0}", Math.Ceiling(RENVITRA_SharpGL.LookAtEye_Z));
@@ -663,8 +663,7 @@ namespace Viewer_D2.ViewModels
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
                         using System.Drawing.Bitmap flatImage = ColorEncodedDepthAmplitude.GenerateFlatImage3D(IsCheckedDepthData, IsCheckedAmplitudeData);
-                        BitmapImage bitmapImage = ColorEncodedDepthAmplitude.ConvertBitmapToBitmapImage(flatImage);
-                        Canvas_FlatImage3D_Source = bitmapImage;
+                        Canvas_FlatImage3D_Source = ColorEncodedDepthAmplitude.ConvertBitmapToBitmapImage(flatImage);
                     }));
                     Logger.WriteLogData3D(); // For Debug Log
 #endregion
@@ -716,7 +715,7 @@ namespace Viewer_D2.ViewModels
                 double newPositionX = MouseLeftDownPointOnFlatImage.X + 10;
                 double newPositionY = MouseLeftDownPointOnFlatImage.Y;
 
-                Distance3DBox_Text = String.Format("{0} mm", (double)DistanceProcessor.distance_buffer_3d[distance1D_MousePoint]);
+                Distance3DBox_Text = String.Format("{0} mm", DistanceProcessor.distance_buffer_3d[distance1D_MousePoint]);
                 MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(DistanceProcessor.distance_buffer_3d[distance1D_MousePoint]);
 
                 if (MouseLeftDownPointOnFlatImage.Y + 15 > 362)
