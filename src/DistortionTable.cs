@@ -1,5 +1,7 @@
 using System;
 
+using Viewer_D2.Models;
+
 namespace Viewer_D2
 {
     internal class DistortionTable
@@ -11,16 +13,16 @@ namespace Viewer_D2
             }
         }
 
-        private readonly double[,] _table_x = new double[160, 60];
-        private readonly double[,] _table_y = new double[160, 60];
-        private readonly double[,] _table_z = new double[160, 60];
+        private readonly double[,] _table_x = new double[D2_Const.MAX_X_ANGLE_DIRECTION, D2_Const.MAX_Y_ANGLE_DIRECTION];
+        private readonly double[,] _table_y = new double[D2_Const.MAX_X_ANGLE_DIRECTION, D2_Const.MAX_Y_ANGLE_DIRECTION];
+        private readonly double[,] _table_z = new double[D2_Const.MAX_X_ANGLE_DIRECTION, D2_Const.MAX_Y_ANGLE_DIRECTION];
 
         private static readonly Lazy<DistortionTable> generic_lazy = new Lazy<DistortionTable>(() => new DistortionTable());
 
         private DistortionTable()
         {
             // Create Distortion data by JSD9200-810E Model
-            InitLensTransform(JSD9200_810.PIXEL_REAL_SIZE, 160, 60, 0, 0);
+            InitLensTransform(JSD9200_810.PIXEL_REAL_SIZE, D2_Const.MAX_X_ANGLE_DIRECTION, D2_Const.MAX_Y_ANGLE_DIRECTION, 0, 0);
         }
 
         public void TransformPixel(uint source_origin_x, uint source_origin_y, ushort source_origin_z, ref double destination_x, ref double destination_y, ref double destination_z)

@@ -174,7 +174,7 @@ namespace Viewer_D2.Models
         {
             switch(packet_header_type)
             {
-                case 1:
+                case (byte)PACKET_TYPE_Const.DISTANCE_INFO_PACKET:
                     if (hasCheckedBuffer2D == false)
                     {
                         PACKET_LENGTH_2D = packet_data[4] << 8 | packet_data[3];
@@ -189,8 +189,8 @@ namespace Viewer_D2.Models
                         hasCheckedBuffer2D = true;
                     }
                     break;
-                case 8:
-                case 136:
+                case (byte)PACKET_TYPE_Const.DISTANCE_SELECTIVE_PACKET:
+                case (byte)PACKET_TYPE_Const.DISTANCE_AMPLITUDE_INFO_PACKET:
                     if (hasCheckedBuffer3D == false)
                     {
                         PACKET_LENGTH_3D = packet_data[4] << 8 | packet_data[3];

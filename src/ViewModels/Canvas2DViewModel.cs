@@ -339,8 +339,8 @@ namespace Viewer_D2.ViewModels
                 Distance = DistanceProcessor.distance_buffer_2d[data_index] * Canvas2D_Utils.LengthRatioOnCanvas2D;
                 Distance_Radian = ((D2_Const.HORIZONTAL_ANGLE / 2 * -1) + Distance_Degree) * Math.PI / VIEWER_Const.HALF_ANGLE;
 
-                x_Point = 482 + (Math.Sin(Distance_Radian) * Distance);
-                y_Point = (516 - VIEWER_Const.EMPTY_SPACE) - (Math.Cos(Distance_Radian) * Distance);
+                x_Point = GraphCenterPoint.X + (Math.Sin(Distance_Radian) * Distance);
+                y_Point = GraphCenterPoint.Y - (Math.Cos(Distance_Radian) * Distance);
 
                 Distance_Degree += D2_Const.ANGLE_INCREMENT_2D;
 
@@ -461,14 +461,8 @@ namespace Viewer_D2.ViewModels
             DistanceValue2D_Text = "";
             AngleValue2D_Text = "";
 
-            MouseFromLineStartPoint = new Point(
-                482,
-                (516 - VIEWER_Const.EMPTY_SPACE)
-            );
-            MouseFromLinePoint = new Point(
-                    482,
-                    (516 - VIEWER_Const.EMPTY_SPACE)
-                );
+            MouseFromLineStartPoint = GraphCenterPoint;
+            MouseFromLinePoint = GraphCenterPoint;
         }
 
         private void DisplayDistanceInfo2D()
@@ -492,10 +486,7 @@ namespace Viewer_D2.ViewModels
                         MouseLeftDown_X += GraphCenterPoint.X;
                         MouseLeftDown_Y += GraphCenterPoint.Y;
 
-                        MouseFromLineStartPoint = new Point(
-                            482,
-                            (516 - VIEWER_Const.EMPTY_SPACE)
-                        );
+                        MouseFromLineStartPoint = GraphCenterPoint;
                         MouseFromLinePoint = new Point(MouseLeftDown_X, MouseLeftDown_Y);
 
 

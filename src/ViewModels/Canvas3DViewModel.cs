@@ -697,20 +697,20 @@ namespace Viewer_D2.ViewModels
         {
             if (DistanceProcessor.hasCheckedBuffer3D)
             {
-                int ColorImageWidthTo3DCanvas = (int)(MouseLeftDownPointOnFlatImage.X * (160 / 965.0));
-                int ColorImageHeightTo3DCanvas = (int)(MouseLeftDownPointOnFlatImage.Y * (60 / 362.0));
+                int ColorImageWidthTo3DCanvas = (int)(MouseLeftDownPointOnFlatImage.X * (D2_Const.MAX_X_ANGLE_DIRECTION / 965.0));
+                int ColorImageHeightTo3DCanvas = (int)(MouseLeftDownPointOnFlatImage.Y * (D2_Const.MAX_Y_ANGLE_DIRECTION / 362.0));
 
-                if (!(ColorImageWidthTo3DCanvas < 160))
+                if (!(ColorImageWidthTo3DCanvas < D2_Const.MAX_X_ANGLE_DIRECTION))
                 {
-                    ColorImageWidthTo3DCanvas = 159;
+                    ColorImageWidthTo3DCanvas = D2_Const.MAX_X_ANGLE_DIRECTION - 1;
                 }
 
-                if (!(ColorImageHeightTo3DCanvas < 60))
+                if (!(ColorImageHeightTo3DCanvas < D2_Const.MAX_Y_ANGLE_DIRECTION))
                 {
-                    ColorImageHeightTo3DCanvas = 59;
+                    ColorImageHeightTo3DCanvas = D2_Const.MAX_Y_ANGLE_DIRECTION - 1;
                 }
 
-                int distance1D_MousePoint = ColorImageWidthTo3DCanvas + ColorImageHeightTo3DCanvas * 160;
+                int distance1D_MousePoint = ColorImageWidthTo3DCanvas + ColorImageHeightTo3DCanvas * D2_Const.MAX_X_ANGLE_DIRECTION;
 
                 double newPositionX = MouseLeftDownPointOnFlatImage.X + 10;
                 double newPositionY = MouseLeftDownPointOnFlatImage.Y;
