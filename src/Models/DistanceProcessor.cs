@@ -8,7 +8,6 @@ namespace Viewer_D2.Models
 {
     public class DistanceProcessor
     {
-        /* [2D METHOD] 2D Data Controller */
         [DllImport(@".\Models\Dynamic_Resources\RenvitraParser.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern byte RenvitraParser([MarshalAs(UnmanagedType.LPArray, SizeConst = 25000)] byte[] command_buffer, byte packet_data);
 

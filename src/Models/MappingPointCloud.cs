@@ -11,7 +11,6 @@ namespace Viewer_D2.Models
 {
     public class RENVITRA_SharpGL
     {
-        /***** Research-08 - Camera Angle *****/
         // Set Field of View for OpenGL Object
         static double _perspective_fov = 0;
 
@@ -40,7 +39,6 @@ namespace Viewer_D2.Models
 
         public static void InitSharpGLSetting()
         {
-            /***** Research-08 - Camera Angle *****/
             _perspective_fov = 1;
             _perspective_near = 0;
             _perspective_far = D2_Const.INVALID_DATA_3D;
@@ -106,13 +104,11 @@ namespace Viewer_D2.Models
             gl.Viewport(0, 0, gl.RenderContextProvider.Width, gl.RenderContextProvider.Height);
             gl.PointSize(PixelSize);
 
-            /***** Research-08 - Camera Angle *****/
             // Draw an each FoV Boxes
             double width_half = 80;
             double height_half = 30;
             double perimeter_angle_w = D2_Const.HORIZONTAL_ANGLE / 2d;
 
-            /***** Research-08 - Camera Angle *****/
             double view_width_radian = Math.Atan(width_half / D2_Const.FOCAL_LENGTH_3D);
             double view_height_radian = Math.Atan(height_half / D2_Const.FOCAL_LENGTH_3D);
 
@@ -260,7 +256,6 @@ namespace Viewer_D2.Models
             gl.End();
         }
 
-        // Research-08 - Camera Angle
         private static void DrawAxisOpenGL(OpenGL gl)
         {
             gl.Begin(BeginMode.LineStrip);

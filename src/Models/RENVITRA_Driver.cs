@@ -6,7 +6,6 @@ namespace Viewer_D2.Models
 {
     public class RENVITRA_Driver
     {
-        /* #1 D2 Driver Implementation Section */
         // 2D Depth Only
         public static int DATA_LENGTH_2D;
         public static int PACKET_LENGTH_2D;

@@ -588,7 +588,7 @@ namespace Viewer_D2.ViewModels
             _color_scheme_selected_index = 0;
         }
 
-        private void ProcessDrawing3D() // For Only Task
+        private void ProcessDrawing3D()
         {
             while (true)
             {
@@ -676,7 +676,7 @@ namespace Viewer_D2.ViewModels
             }
         }
 
-        public void DisplayUIComponent3D(bool isEnabledUI) // For Unit Test
+        public void DisplayUIComponent3D(bool isEnabledUI)
         {
             if (isEnabledUI)
             {
