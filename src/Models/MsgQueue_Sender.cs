@@ -77,10 +77,10 @@ namespace Viewer_D2.Models
                 SendMessageQueue(_depth_data);
         }
 
-        // Toggle Enable MSMQ Data Sender Status
-        public void ToggleEnableSendMSMQ2D() { enableSendMessage2D = !enableSendMessage2D; }
-        public void ToggleEnableSendMSMQ3D() { enableSendMessage3D = !enableSendMessage3D; }
-        public void ResetEnableMSMQStatus()
+        // Toggle Enable Message Sender Status
+        public void ToggleEnableSendMessage2D() { enableSendMessage2D = !enableSendMessage2D; }
+        public void ToggleEnableSendMessage3D() { enableSendMessage3D = !enableSendMessage3D; }
+        public void ResetEnableSendMessageStatus()
         {
             enableSendMessage2D = false;
             enableSendMessage3D = false;

@@ -228,7 +228,7 @@ namespace Viewer_D2.ViewModels
         private void PathGridMouseClick(UIElement Canvas_PointCloud2D)
         {
             Canvas2D_Utils.EnableMousePositionMoving = !Canvas2D_Utils.EnableMousePositionMoving;
-            MsgQueue_Sender.Instance.ToggleEnableSendMSMQ2D();
+            MsgQueue_Sender.Instance.ToggleEnableSendMessage2D();
         }
 
         public void Canvas_PointCloud2D_MouseWheel(object sender, MouseWheelEventArgs e)

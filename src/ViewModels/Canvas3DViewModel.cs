@@ -470,7 +470,7 @@ namespace Viewer_D2.ViewModels
         private void FlatImageMouseClick(UIElement Canvas_FlatImage3D)
         {
             Canvas3D_Utils.EnableMousePositionMoving = !Canvas3D_Utils.EnableMousePositionMoving;
-            MsgQueue_Sender.Instance.ToggleEnableSendMSMQ3D();
+            MsgQueue_Sender.Instance.ToggleEnableSendMessage3D();
         }
 
         private void GLMouseLeftDown(UIElement OpenGLControl)

@@ -36,7 +36,7 @@ namespace Viewer_D2.Tests
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 80);
             listener.Start();
-            MsgQueue_Sender.Instance.ResetEnableMSMQStatus();
+            MsgQueue_Sender.Instance.ResetEnableSendMessageStatus();
 
             try
             {
@@ -44,7 +44,7 @@ namespace Viewer_D2.Tests
                 Thread.Sleep(300);
                 Assert.False(listener.Pending());
 
-                MsgQueue_Sender.Instance.ToggleEnableSendMSMQ2D();
+                MsgQueue_Sender.Instance.ToggleEnableSendMessage2D();
                 MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(1234);
 
                 using TcpClient server_side = Accept(listener);
@@ -55,14 +55,14 @@ namespace Viewer_D2.Tests
                 MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(1250);
                 Assert.Equal("1240\n1250\n", Receive(server_side, "1250\n"));
 
-                MsgQueue_Sender.Instance.ToggleEnableSendMSMQ2D();
+                MsgQueue_Sender.Instance.ToggleEnableSendMessage2D();
                 MsgQueue_Sender.Instance.ConvertDepthDataToMessageQueue(5678);
                 Thread.Sleep(300);
                 Assert.Equal(0, server_side.Available);
             }
             finally
             {
-                MsgQueue_Sender.Instance.ResetEnableMSMQStatus();
+                MsgQueue_Sender.Instance.ResetEnableSendMessageStatus();
                 MsgQueue_Sender.Instance.DisconnectIPC();
                 listener.Stop();
             }
